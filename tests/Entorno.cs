@@ -150,6 +150,20 @@ internal static class Entorno
         return JsonDocument.Parse(mensaje.ToArray()).RootElement;
     }
 
+    /// <summary>Sends a read request and gives the replies up to completado or an error.</summary>
+    public static async Task<List<JsonElement>> Lectura(ClientWebSocket cliente, string vale, int puertoApi)
+    {
+        await Enviar(cliente, JsonSerializer.Serialize(new { vale, direccionApi = $"http://localhost:{puertoApi}" }));
+        var respuestas = new List<JsonElement>();
+        do respuestas.Add((await Recibir(cliente))!.Value);
+        while (Fase(respuestas[^1]) is not ("completado" or "error"));
+        return respuestas;
+    }
+
+    /// <summary>The fase of a progress message, else its tipo.</summary>
+    public static string Fase(JsonElement respuesta) =>
+        respuesta.TryGetProperty("fase", out JsonElement fase) ? fase.GetString() : respuesta.GetProperty("tipo").GetString();
+
     /// <summary>The blocks of a .TGD: three-byte tag, big-endian length and data.</summary>
     public static List<BloqueTarjeta> Bloques(byte[] tgd)
     {

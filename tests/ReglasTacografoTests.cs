@@ -113,19 +113,13 @@ public class ReglasTacografoTests
             (AidG2, 64, new() { ["0501"] = "020101", ["0520"] = identificacion, ["0509"] = "0007", ["0525"] = "00" })));
         int puertoApi = PuertoLibre();
         using var api = ApiVales(puertoApi, "vale-1", "vale-2");
-        string peticion = JsonSerializer.Serialize(new { vale = "", direccionApi = $"http://localhost:{puertoApi}" });
 
         async Task<List<JsonElement>> Leer(string vale, params string[] ajustes)
         {
             int puerto = PuertoLibre();
             using var servicio = Servicio([$"--Seguridad:Puerto={puerto}", $"--Seguridad:ApisPermitidas:0=http://localhost:{puertoApi}", .. ajustes]);
             using var cliente = await Conectar(puerto);
-            await Enviar(cliente, peticion.Replace("\"vale\":\"\"", $"\"vale\":\"{vale}\""));
-            var respuestas = new List<JsonElement>();
-            do respuestas.Add((await Recibir(cliente))!.Value);
-            while (respuestas[^1].GetProperty("tipo").GetString() != "error"
-                   && !(respuestas[^1].TryGetProperty("fase", out JsonElement fase) && fase.GetString() == "completado"));
-            return respuestas;
+            return await Lectura(cliente, vale, puertoApi);
         }
 
         List<JsonElement> rechazada = await Leer("vale-1");

@@ -116,12 +116,7 @@ public class TrabajosTests
     /// <summary>One read: the replies run identificando, descargando 1…N of N, tgd, registrando, completado.</summary>
     private static async Task<List<BloqueTarjeta>> Leer(System.Net.WebSockets.ClientWebSocket cliente, string vale, int puertoApi)
     {
-        await Enviar(cliente, JsonSerializer.Serialize(new { vale, direccionApi = $"http://localhost:{puertoApi}" }));
-        string Fase(JsonElement r) => r.TryGetProperty("fase", out JsonElement fase) ? fase.GetString() : r.GetProperty("tipo").GetString();
-        var respuestas = new List<JsonElement>();
-        do respuestas.Add((await Recibir(cliente))!.Value);
-        while (Fase(respuestas[^1]) is not ("completado" or "error"));
-
+        List<JsonElement> respuestas = await Lectura(cliente, vale, puertoApi);
         Assert.Equal("identificando", Fase(respuestas[0]));
         int total = respuestas.Count - 4;
         for (int paso = 1; paso <= total; paso++)
