@@ -4,7 +4,6 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using PCSC;
-using PCSC.Exceptions;
 using PCSC.Iso7816;
 using PelnoVan.Tacografo;
 
@@ -104,7 +103,7 @@ internal static class Entorno
         using ISCardContext contexto = ContextFactory.Instance.Establish(SCardScope.System);
         using var lector = new IsoReader(contexto, contexto.GetReaders()[0], SCardShareMode.Shared, SCardProtocol.Any, false);
         var seleccion = new CommandApdu(IsoCase.Case1, lector.ActiveProtocol) { Instruction = InstructionCode.SelectFile };
-        if (lector.Transmit(seleccion).SW1 != 0x90) throw new PCSCException(0);
+        if (lector.Transmit(seleccion).SW1 != 0x90) throw new InvalidOperationException("La tarjeta aún no responde");
     });
 
     private static void Esperar(Action intento)
@@ -181,12 +180,12 @@ internal static class Entorno
 /// <summary>A started program whose output is collected, so that a full pipe never blocks it.</summary>
 internal sealed class Proceso : IDisposable
 {
-    private readonly Process proceso;
+    private readonly Process _proceso;
     private readonly StringBuilder _salida = new();
 
     public Proceso(Process proceso)
     {
-        this.proceso = proceso;
+        _proceso = proceso;
         proceso.OutputDataReceived += (_, e) => { lock (_salida) _salida.AppendLine(e.Data); };
         proceso.ErrorDataReceived += (_, e) => { lock (_salida) _salida.AppendLine(e.Data); };
         proceso.BeginOutputReadLine();
@@ -196,14 +195,14 @@ internal sealed class Proceso : IDisposable
     /// <summary>Waits for the program to end and gives its exit code and output.</summary>
     public (int Codigo, string Salida) Terminar()
     {
-        proceso.WaitForExit();
-        lock (_salida) return (proceso.ExitCode, _salida.ToString());
+        _proceso.WaitForExit();
+        lock (_salida) return (_proceso.ExitCode, _salida.ToString());
     }
 
     public void Dispose()
     {
-        if (!proceso.HasExited) proceso.Kill(true);
-        proceso.WaitForExit();
-        proceso.Dispose();
+        if (!_proceso.HasExited) _proceso.Kill(true);
+        _proceso.WaitForExit();
+        _proceso.Dispose();
     }
 }
