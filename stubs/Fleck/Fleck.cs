@@ -91,22 +91,17 @@ internal sealed class WebSocketConnection(WebSocket socket, IWebSocketConnection
     public Task Send(string message)
     {
         byte[] datos = Encoding.UTF8.GetBytes(message);
-        lock (_sync)
-        {
-            _ultimoEnvio = _ultimoEnvio.ContinueWith(
-                _ => socket.SendAsync(datos, WebSocketMessageType.Text, true, CancellationToken.None),
-                TaskScheduler.Default).Unwrap();
-            return _ultimoEnvio;
-        }
+        return Encadenar(() => socket.SendAsync(datos, WebSocketMessageType.Text, true, CancellationToken.None));
     }
 
-    public void Close()
+    public void Close() => Encadenar(() => socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None));
+
+    private Task Encadenar(Func<Task> paso)
     {
         lock (_sync)
         {
-            _ultimoEnvio = _ultimoEnvio.ContinueWith(
-                _ => socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None),
-                TaskScheduler.Default).Unwrap();
+            _ultimoEnvio = _ultimoEnvio.ContinueWith(_ => paso(), TaskScheduler.Default).Unwrap();
+            return _ultimoEnvio;
         }
     }
 
