@@ -106,7 +106,7 @@ internal static class Entorno
         if (lector.Transmit(seleccion).SW1 != 0x90) throw new InvalidOperationException("La tarjeta aún no responde");
     });
 
-    private static void Esperar(Action intento)
+    public static void Esperar(Action intento)
     {
         var reloj = Stopwatch.StartNew();
         while (true)
@@ -190,6 +190,12 @@ internal sealed class Proceso : IDisposable
         proceso.ErrorDataReceived += (_, e) => { lock (_salida) _salida.AppendLine(e.Data); };
         proceso.BeginOutputReadLine();
         proceso.BeginErrorReadLine();
+    }
+
+    /// <summary>What the program has written so far.</summary>
+    public string Salida
+    {
+        get { lock (_salida) return _salida.ToString(); }
     }
 
     /// <summary>Waits for the program to end and gives its exit code and output.</summary>

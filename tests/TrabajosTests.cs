@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using PelnoVan.Seguridad;
 using PelnoVan.Tacografo;
@@ -19,6 +21,14 @@ public class TrabajosTests
         Assert.Equal("La petición no es válida", (await Recibir(cliente))!.Value.GetProperty("mensaje").GetString());
         string log = Program.RutaDeLog(Path.GetDirectoryName(Ejecutable));
         Assert.Contains($"Escuchando en ws://127.0.0.1:{puerto}", File.ReadAllText(log));
+
+        // With the port held by another program the service runs on and says it could not listen.
+        int ocupado = PuertoLibre();
+        var ocupante = new TcpListener(IPAddress.Loopback, ocupado);
+        ocupante.Start();
+        using var sinPuerto = Servicio($"--Seguridad:Puerto={ocupado}");
+        Esperar(() => Assert.Contains($"[ERROR] No se ha podido escuchar en ws://127.0.0.1:{ocupado}", sinPuerto.Salida));
+        ocupante.Stop();
     }
 
     [Fact]

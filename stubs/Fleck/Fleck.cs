@@ -1,7 +1,10 @@
 // Stands in for Fleck: only the members PelnoVan calls. A real WebSocket server over TCP, built on the
-// framework's HttpListener, so that a browser or any WebSocket client can connect.
+// framework's TcpListener, with the opening handshake of RFC 6455 made here and the framing left to the
+// framework's WebSocket, so that a browser or any WebSocket client can connect.
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Fleck;
@@ -25,53 +28,90 @@ public interface IWebSocketConnection
 
 public sealed class WebSocketServer(string location) : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private const string GuidWebSocket = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
+
+    private readonly Uri _direccion = new(location);
+    private TcpListener _listener;
+    private volatile bool _detenido;
 
     /// <summary>For each new connection runs <paramref name="config"/>, then OnOpen.</summary>
     public void Start(Action<IWebSocketConnection> config)
     {
-        // ws://host:port becomes the prefix http://host:port/.
-        _listener.Prefixes.Add("http" + location[location.IndexOf(':')..].TrimEnd('/') + "/");
+        _listener = new TcpListener(IPAddress.Parse(_direccion.Host), _direccion.Port);
         _listener.Start();
         _ = Aceptar(config);
     }
 
     private async Task Aceptar(Action<IWebSocketConnection> config)
     {
-        while (_listener.IsListening)
+        while (true)
         {
-            HttpListenerContext contexto;
+            TcpClient cliente;
             try
             {
-                contexto = await _listener.GetContextAsync();
+                cliente = await _listener.AcceptTcpClientAsync();
             }
-            catch (Exception) when (!_listener.IsListening)
+            catch (Exception) when (_detenido)
             {
                 return;
             }
-            _ = Atender(contexto, config);
+            _ = Atender(cliente, config);
         }
     }
 
-    private static async Task Atender(HttpListenerContext contexto, Action<IWebSocketConnection> config)
+    private static async Task Atender(TcpClient cliente, Action<IWebSocketConnection> config)
     {
-        if (!contexto.Request.IsWebSocketRequest)
+        NetworkStream flujo = cliente.GetStream();
+        Dictionary<string, string> cabeceras = await LeerCabeceras(flujo);
+        if (cabeceras == null || !cabeceras.TryGetValue("Sec-WebSocket-Key", out string clave))
         {
-            contexto.Response.StatusCode = 400;
-            contexto.Response.Close();
+            await flujo.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 400 Bad Request\r\nContent-Length: 0\r\n\r\n"));
+            cliente.Dispose();
             return;
         }
-        string origen = contexto.Request.Headers["Origin"];
-        WebSocket socket = (await contexto.AcceptWebSocketAsync(null)).WebSocket;
+        string aceptacion = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(clave + GuidWebSocket)));
+        await flujo.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\n"
+            + $"Connection: Upgrade\r\nSec-WebSocket-Accept: {aceptacion}\r\n\r\n"));
+        string origen = cabeceras.GetValueOrDefault("Origin");
+        WebSocket socket = WebSocket.CreateFromStream(flujo, new WebSocketCreationOptions { IsServer = true });
         var conexion = new WebSocketConnection(socket, new WebSocketConnectionInfo(Guid.NewGuid(), origen));
         config(conexion);
         await conexion.Servir();
+        cliente.Dispose();
+    }
+
+    /// <summary>
+    /// The request's header lines up to the empty line, read a byte at a time so that nothing after
+    /// them is taken from the stream; null when the client closes first.
+    /// </summary>
+    private static async Task<Dictionary<string, string>> LeerCabeceras(NetworkStream flujo)
+    {
+        var cabeceras = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var linea = new StringBuilder();
+        byte[] octeto = new byte[1];
+        bool primera = true;
+        while (await flujo.ReadAsync(octeto) == 1)
+        {
+            if (octeto[0] != '\n')
+            {
+                if (octeto[0] != '\r') linea.Append((char)octeto[0]);
+                continue;
+            }
+            if (linea.Length == 0) return cabeceras;
+            int dosPuntos = linea.ToString().IndexOf(':');
+            // The first line is the request line, not a header.
+            if (!primera && dosPuntos > 0)
+                cabeceras[linea.ToString(0, dosPuntos).Trim()] = linea.ToString(dosPuntos + 1, linea.Length - dosPuntos - 1).Trim();
+            primera = false;
+            linea.Clear();
+        }
+        return null;
     }
 
     public void Dispose()
     {
-        if (_listener.IsListening) _listener.Stop();
-        _listener.Close();
+        _detenido = true;
+        _listener?.Stop();
     }
 }
 
