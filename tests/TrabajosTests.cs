@@ -24,11 +24,10 @@ public class TrabajosTests
 
         // With the port held by another program the service runs on and says it could not listen.
         int ocupado = PuertoLibre();
-        var ocupante = new TcpListener(IPAddress.Loopback, ocupado);
+        using var ocupante = new TcpListener(IPAddress.Loopback, ocupado);
         ocupante.Start();
         using var sinPuerto = Servicio($"--Seguridad:Puerto={ocupado}");
         Esperar(() => Assert.Contains($"[ERROR] No se ha podido escuchar en ws://127.0.0.1:{ocupado}", sinPuerto.Salida));
-        ocupante.Stop();
     }
 
     [Fact]

@@ -61,12 +61,12 @@ public sealed class WebSocketServer(string location) : IDisposable
 
     private static async Task Atender(TcpClient cliente, Action<IWebSocketConnection> config)
     {
-        NetworkStream flujo = cliente.GetStream();
+        using TcpClient conexionTcp = cliente;
+        NetworkStream flujo = conexionTcp.GetStream();
         Dictionary<string, string> cabeceras = await LeerCabeceras(flujo);
         if (cabeceras == null || !cabeceras.TryGetValue("Sec-WebSocket-Key", out string clave))
         {
             await flujo.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 400 Bad Request\r\nContent-Length: 0\r\n\r\n"));
-            cliente.Dispose();
             return;
         }
         string aceptacion = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(clave + GuidWebSocket)));
@@ -77,7 +77,6 @@ public sealed class WebSocketServer(string location) : IDisposable
         var conexion = new WebSocketConnection(socket, new WebSocketConnectionInfo(Guid.NewGuid(), origen));
         config(conexion);
         await conexion.Servir();
-        cliente.Dispose();
     }
 
     /// <summary>
@@ -98,10 +97,10 @@ public sealed class WebSocketServer(string location) : IDisposable
                 continue;
             }
             if (linea.Length == 0) return cabeceras;
-            int dosPuntos = linea.ToString().IndexOf(':');
+            string texto = linea.ToString();
+            int dosPuntos = texto.IndexOf(':');
             // The first line is the request line, not a header.
-            if (!primera && dosPuntos > 0)
-                cabeceras[linea.ToString(0, dosPuntos).Trim()] = linea.ToString(dosPuntos + 1, linea.Length - dosPuntos - 1).Trim();
+            if (!primera && dosPuntos > 0) cabeceras[texto[..dosPuntos].Trim()] = texto[(dosPuntos + 1)..].Trim();
             primera = false;
             linea.Clear();
         }
