@@ -117,6 +117,8 @@ class Tarjeta:
             return sw(0x6B00)
         parte = bytes(fichero[desviacion:desviacion + le])
         if envolver:
+            # Le counts the whole response field, so the '53' tag and length take room from the data.
+            parte = parte[:max(0, le - (2 if le - 2 < 0x80 else 3))]
             n = len(parte)
             longitud = bytes([n]) if n < 0x80 else bytes([0x81, n]) if n < 0x100 else bytes([0x82, n >> 8, n & 0xFF])
             parte = b"\x53" + longitud + parte

@@ -229,8 +229,9 @@ public sealed class SesionTarjeta : IDisposable
                 AcumularBytes(fragmento.Length);
                 acumulado.Write(fragmento);
                 desviacion += fragmento.Length;
-                // A block shorter than requested is taken as the end of the file.
-                if (fragmento.Length < pedido) break;
+                // A response shorter than requested is taken as the end of the file. With the odd
+                // instruction the '53' tag and length count in it too.
+                if (rta.Length < pedido) break;
                 continue;
             }
 
