@@ -14,12 +14,6 @@ namespace PelnoVan.Tacografo;
 /// </summary>
 public sealed class SesionTarjeta : IDisposable
 {
-    /// <summary>
-    /// The session cap is 1 MiB. AcumularBytes counts every read fragment against it, so one
-    /// session cannot read more than this across all files.
-    /// </summary>
-    private const int BytesMaximosPorSesion = 1024 * 1024;
-
     private readonly SafeFileLogger _fileLogger;
     private readonly IsoReader? _isoReader;
     /// <summary>
@@ -95,10 +89,10 @@ public sealed class SesionTarjeta : IDisposable
             Data = aid,
         };
         ushort sw = Transmitir(apdu, out _);
-        if (sw == 0x9000) return true;
+        if (sw == TacografoConstantes.SwOk) return true;
         // 6A82 means the application is absent. It is reported as false, and every other non-9000
         // word throws.
-        if (sw == 0x6A82) return false;
+        if (sw == TacografoConstantes.SwArchivoNoEncontrado) return false;
         throw new ExcepcionTarjeta("SELECT de aplicación por AID", sw);
     }
 
@@ -118,7 +112,7 @@ public sealed class SesionTarjeta : IDisposable
             P2 = 0x0C,
             Data = [0x3F, 0x00],
         };
-        if (Transmitir(porPath, out _) == 0x9000) return true;
+        if (Transmitir(porPath, out _) == TacografoConstantes.SwOk) return true;
 
         CommandApdu porFid = new(IsoCase.Case1, _isoReader.ActiveProtocol)
         {
@@ -128,7 +122,7 @@ public sealed class SesionTarjeta : IDisposable
             P2 = 0x0C,
         };
         ushort sw = Transmitir(porFid, out _);
-        if (sw == 0x9000) return true;
+        if (sw == TacografoConstantes.SwOk) return true;
 
         // A false result here does not stop the caller. Selection then relies on the reset done at
         // the start of the session.
@@ -149,8 +143,8 @@ public sealed class SesionTarjeta : IDisposable
             Data = [(byte)(fid >> 8), (byte)fid],
         };
         ushort sw = Transmitir(apdu, out _);
-        if (sw == 0x9000) return true;
-        if (sw == 0x6A82) return false;
+        if (sw == TacografoConstantes.SwOk) return true;
+        if (sw == TacografoConstantes.SwArchivoNoEncontrado) return false;
         throw new ExcepcionTarjeta($"SELECT del EF {fid:X4}", sw);
     }
 
@@ -187,25 +181,21 @@ public sealed class SesionTarjeta : IDisposable
     /// </summary>
     private byte[] LeerBinarioCompleto(ushort fid, int longitudEsperada)
     {
-        const int bloqueMaximoEnBloque = 255;
-        const int tamanoMaximoTransferencia = 65536;
-        const int maximoLecturas = 4096;
-
         using MemoryStream acumulado = new();
         int desviacion = 0;
-        int pedido = bloqueMaximoEnBloque;
+        int pedido = TacografoConstantes.MaxBloqueCorto;
         int lecturas = 0;
         bool seguir = true;
         while (seguir)
         {
             // This cap bounds the loop if the card keeps answering 6700 or 6Cxx without returning
             // data.
-            if (++lecturas > maximoLecturas)
-                throw new ExcepcionTarjeta($"EF {fid:X4}: se superó el máximo de {maximoLecturas} lecturas sin alcanzar el fin de archivo");
+            if (++lecturas > TacografoConstantes.MaxLecturasPorFichero)
+                throw new ExcepcionTarjeta($"EF {fid:X4}: se superó el máximo de {TacografoConstantes.MaxLecturasPorFichero} lecturas sin alcanzar el fin de archivo");
             // READ BINARY with the offset in P1-P2 or in object '54' can only address two bytes of
             // offset, so 65536 is the limit.
-            if (desviacion >= tamanoMaximoTransferencia)
-                throw new ExcepcionTarjeta($"EF {fid:X4}: el archivo supera los {tamanoMaximoTransferencia} bytes direccionables por READ BINARY");
+            if (desviacion >= TacografoConstantes.TamanoMaximoEf)
+                throw new ExcepcionTarjeta($"EF {fid:X4}: el archivo supera los {TacografoConstantes.TamanoMaximoEf} bytes direccionables por READ BINARY");
             if (longitudEsperada > 0)
             {
                 int faltan = longitudEsperada - desviacion;
@@ -217,12 +207,12 @@ public sealed class SesionTarjeta : IDisposable
 
             // Offsets from 0x8000 up do not fit in P1-P2 with the high bit clear, so the odd
             // instruction is used and the offset travels as data.
-            bool insImpar = desviacion > 0x7FFF;
+            bool insImpar = desviacion > TacografoConstantes.DesviacionMaximaInsPar;
             CommandApdu comando = ConstruirLectura(desviacion, pedido, insImpar);
             ushort sw = Transmitir(comando, out byte[] rta);
-            if (sw == 0x9000 || sw == 0x6281)
+            if (sw == TacografoConstantes.SwOk || sw == TacografoConstantes.SwDatosPosiblementeCorruptos)
             {
-                if (sw == 0x6281)
+                if (sw == TacografoConstantes.SwDatosPosiblementeCorruptos)
                     _fileLogger.Warn($"EF {fid:X4}: la tarjeta señala datos posiblemente dañados (6281) en la desviación {desviacion}");
                 byte[] fragmento = insImpar ? DesenvolverObjetoDatos53(rta) : rta;
                 if (fragmento.Length == 0) break;
@@ -238,10 +228,10 @@ public sealed class SesionTarjeta : IDisposable
             switch (sw)
             {
                 // Desviación fuera del archivo, el final normal de la lectura secuencial (6B00).
-                case 0x6B00:
+                case TacografoConstantes.SwDesviacionFueraDelEf:
                     seguir = false;
                     break;
-                case var _ when (sw & 0xFF00) == 0x6C00:
+                case var _ when (sw & 0xFF00) == TacografoConstantes.SwPrefijoLongitudExacta:
                 {
                     int exacta = sw & 0xFF;
                     // The loop stops when the card's exact length is zero or not smaller than the
@@ -252,7 +242,7 @@ public sealed class SesionTarjeta : IDisposable
                     break;
                 }
                 // 6700: la tarjeta no admite el bloque pedido y se repite con la mitad, hasta un byte.
-                case 0x6700:
+                case TacografoConstantes.SwLongitudIncorrecta:
                     // Halving goes 255, 127, 63 and so on down to 1. If the card still answers
                     // 6700 at one byte, the read ends with what it has.
                     if (pedido <= 1) seguir = false;
@@ -349,7 +339,7 @@ public sealed class SesionTarjeta : IDisposable
             Data = datos,
         };
         ushort sw = Transmitir(apdu, out _);
-        if (sw != 0x9000)
+        if (sw != TacografoConstantes.SwOk)
             throw new ExcepcionTarjeta($"UPDATE BINARY del EF {fid:X4}", sw);
         return true;
     }
@@ -366,7 +356,7 @@ public sealed class SesionTarjeta : IDisposable
             P2 = 0x00,
         };
         ushort sw = Transmitir(apdu, out _);
-        if (sw != 0x9000)
+        if (sw != TacografoConstantes.SwOk)
             throw new ExcepcionTarjeta($"PERFORM HASH OF FILE sobre el EF {fid:X4}", sw);
     }
 
@@ -381,16 +371,16 @@ public sealed class SesionTarjeta : IDisposable
             ushort sw = Transmitir(ConstruirFirma(longitud), out byte[] firma);
             // If the card answers 6Cxx, the signature is asked for once more with the exact length
             // it gave.
-            if ((sw & 0xFF00) == 0x6C00)
+            if ((sw & 0xFF00) == TacografoConstantes.SwPrefijoLongitudExacta)
                 sw = Transmitir(ConstruirFirma(sw & 0xFF), out firma);
-            if (sw == 0x9000 && firma.Length != 0)
+            if (sw == TacografoConstantes.SwOk && firma.Length != 0)
             {
                 RecordarLongitudDeFirma(segundaGeneracion, firma.Length);
                 return firma;
             }
             // Only 6700 moves on to the next candidate length. Any other failure throws straight
             // away.
-            if (sw != 0x6700)
+            if (sw != TacografoConstantes.SwLongitudIncorrecta)
                 throw new ExcepcionTarjeta($"PSO: COMPUTE DIGITAL SIGNATURE sobre el EF {fid:X4}", sw);
         }
         throw new ExcepcionTarjeta($"La tarjeta rechazó todas las longitudes de firma probadas para el EF {fid:X4}");
@@ -445,8 +435,8 @@ public sealed class SesionTarjeta : IDisposable
         {
             // EF 0006 is read for three bytes. Only the form 02 01 followed by an indicator byte
             // counts as a declaration.
-            byte[] datos = LeerFichero(0x0006, 3);
-            if (datos == null || datos.Length < 3 || datos[0] != 0x02 || datos[1] != 0x01)
+            byte[] datos = LeerFichero(TacografoConstantes.FidEfExtendedLength, TacografoConstantes.TamanoEfExtendedLength);
+            if (datos == null || datos.Length < TacografoConstantes.TamanoEfExtendedLength || datos[0] != 0x02 || datos[1] != 0x01)
             {
                 _fileLogger.Info("La tarjeta no declara campos de longitud ampliada");
                 return;
@@ -475,11 +465,15 @@ public sealed class SesionTarjeta : IDisposable
         return (ushort)(respuesta.SW1 << 8 | respuesta.SW2);
     }
 
+    /// <summary>
+    /// Counts every read fragment against the session cap, so one session cannot read more than
+    /// that across all files.
+    /// </summary>
     private void AcumularBytes(int cantidad)
     {
         _bytesLeidosEnSesion += cantidad;
-        if (_bytesLeidosEnSesion > BytesMaximosPorSesion)
-            throw new ExcepcionTarjeta($"La sesión ha superado el tope de {BytesMaximosPorSesion} bytes leídos");
+        if (_bytesLeidosEnSesion > TacografoConstantes.MaxBytesPorSesion)
+            throw new ExcepcionTarjeta($"La sesión ha superado el tope de {TacografoConstantes.MaxBytesPorSesion} bytes leídos");
     }
 
     public void Dispose()
