@@ -56,8 +56,8 @@ public sealed class DescargadorTarjeta
                 "generación 1",
                 TacografoConstantes.AidGeneracion1,
                 EstructuraTarjeta.Generacion1,
-                0,
-                1,
+                TacografoConstantes.TipoBloqueDatosG1,
+                TacografoConstantes.TipoBloqueFirmaG1,
                 perfil);
         }
         if (perfil.TieneGeneracion2)
@@ -67,8 +67,8 @@ public sealed class DescargadorTarjeta
                 "generación 2",
                 TacografoConstantes.AidGeneracion2,
                 EstructuraTarjeta.Generacion2,
-                2,
-                3,
+                TacografoConstantes.TipoBloqueDatosG2,
+                TacografoConstantes.TipoBloqueFirmaG2,
                 perfil);
         }
 
@@ -123,14 +123,14 @@ public sealed class DescargadorTarjeta
     {
         // Reports the final step count as done, reusing the total from the last Descargar; before
         // any Descargar it sends 0 of 0.
-        progreso?.Invoke(new ProgresoDescarga("registrando", _pasosTotales, _pasosTotales, null, null));
+        progreso?.Invoke(new ProgresoDescarga(FaseDescarga.Registrando, _pasosTotales, _pasosTotales, null, null));
 
         bool esTaller = perfil.Tipo == TipoTarjeta.Taller;
         // Workshop cards get a two-byte zero value in 0509; other cards get the current UTC time
         // as a four-byte TimeReal in 050E. Both generations receive the same bytes.
         var (fid, valor, descripcion) = esTaller
-            ? (Fid: (ushort)0x0509, Valor: new byte[2], Descripcion: "contador de calibrados a cero")
-            : (Fid: (ushort)0x050E, Valor: CodificarTimeReal(DateTimeOffset.UtcNow), Descripcion: "fecha de última descarga");
+            ? (Fid: TacografoConstantes.FidEfCardDownloadTaller, Valor: new byte[2], Descripcion: "contador de calibrados a cero")
+            : (Fid: TacografoConstantes.FidEfCardDownloadConductor, Valor: CodificarTimeReal(DateTimeOffset.UtcNow), Descripcion: "fecha de última descarga");
 
         if (perfil.TieneGeneracion1)
         {
@@ -204,19 +204,19 @@ public sealed class DescargadorTarjeta
 
         // ICC (0002) e IC (0005) se añaden en cada aplicación, etiquetados con su bloque
         // de generación.
-        AgregarSiHayDatos(bloques, 0x0002, tipoBloque, perfil.EfIcc);
+        AgregarSiHayDatos(bloques, TacografoConstantes.FidEfIcc, tipoBloque, perfil.EfIcc);
         // Progress advances even when the EF was skipped, so the step count always reaches the
         // total computed by ContarPasos.
-        Avanzar("descargando", "0002");
+        Avanzar(FaseDescarga.Descargando, "0002");
 
-        AgregarSiHayDatos(bloques, 0x0005, tipoBloque, perfil.EfIc);
-        Avanzar("descargando", "0005");
+        AgregarSiHayDatos(bloques, TacografoConstantes.FidEfIc, tipoBloque, perfil.EfIc);
+        Avanzar(FaseDescarga.Descargando, "0005");
 
         foreach (var descriptor in EstructuraTarjeta.Aplicables(estructura, perfil.Tipo, perfil.Version))
         {
             // The step is counted before selection so absent or empty EFs still consume their
             // step.
-            Avanzar("descargando", $"{descriptor.Fid:X4}");
+            Avanzar(FaseDescarga.Descargando, $"{descriptor.Fid:X4}");
             if (!_sesion.SeleccionarFichero(descriptor.Fid))
             {
                 _fileLogger.Info($"EF {descriptor.Fid:X4} ({descriptor.Nombre}) no presente en la tarjeta, se omite");
@@ -244,7 +244,7 @@ public sealed class DescargadorTarjeta
             if (descriptor.Firmado)
             {
                 // El bloque de tipo 2 corresponde a la aplicación de generación 2.
-                byte[] firma = _sesion.FirmarResumen(descriptor.Fid, tipoBloque == 2);
+                byte[] firma = _sesion.FirmarResumen(descriptor.Fid, tipoBloque == TacografoConstantes.TipoBloqueDatosG2);
                 bloques.Add(new BloqueTarjeta(descriptor.Fid, tipoFirma, firma));
                 _fileLogger.Info($"EF {descriptor.Fid:X4} firmado, {firma.Length} bytes");
             }
