@@ -69,12 +69,12 @@ internal class Program
 
         var opcionesTacografo = new OpcionesTacografo();
         // Keys absent from the "Tacografo" section keep the class defaults.
-        builder.Configuration.GetSection("Tacografo").Bind(opcionesTacografo);
+        builder.Configuration.GetSection(OpcionesTacografo.Seccion).Bind(opcionesTacografo);
         builder.Services.AddSingleton(opcionesTacografo);
 
         // Si las secciones no vienen en appsettings se mantienen los valores por defecto de
         // la clase; si vienen, la lista se vacía antes de enlazar para no mezclarla con ellos.
-        var seccionSeguridad = builder.Configuration.GetSection("Seguridad");
+        var seccionSeguridad = builder.Configuration.GetSection(OpcionesSeguridad.Seccion);
         var opcionesSeguridad = new OpcionesSeguridad();
         if (seccionSeguridad.GetSection("OrigenesPermitidos").Exists())
         {
