@@ -104,7 +104,7 @@ public sealed class SesionTarjeta : IDisposable
     {
         // The first attempt sends the MF identifier 3F00 as data. The second sends no data at all.
         // Some cards accept only one of the two forms.
-        CommandApdu porPath = new(IsoCase.Case3Short, _isoReader!.ActiveProtocol)
+        CommandApdu porIdentificador = new(IsoCase.Case3Short, _isoReader!.ActiveProtocol)
         {
             CLA = 0x00,
             Instruction = InstructionCode.SelectFile,
@@ -112,16 +112,16 @@ public sealed class SesionTarjeta : IDisposable
             P2 = 0x0C,
             Data = [0x3F, 0x00],
         };
-        if (Transmitir(porPath, out _) == TacografoConstantes.SwOk) return true;
+        if (Transmitir(porIdentificador, out _) == TacografoConstantes.SwOk) return true;
 
-        CommandApdu porFid = new(IsoCase.Case1, _isoReader.ActiveProtocol)
+        CommandApdu sinDatos = new(IsoCase.Case1, _isoReader.ActiveProtocol)
         {
             CLA = 0x00,
             Instruction = InstructionCode.SelectFile,
             P1 = 0x00,
             P2 = 0x0C,
         };
-        ushort sw = Transmitir(porFid, out _);
+        ushort sw = Transmitir(sinDatos, out _);
         if (sw == TacografoConstantes.SwOk) return true;
 
         // A false result here does not stop the caller. Selection then relies on the reset done at

@@ -117,11 +117,11 @@ public sealed class SondeadorTarjeta
         // Both structure version bytes must be read. A high byte other than VersionEstructuraAlta
         // leaves the declared version unknown. For example, 01 01 declares Version2 and 01 00
         // declares Version1.
-        bool fciCompleto = applicationIdentificationG2 != null
+        bool versionLegible = applicationIdentificationG2 != null
             && applicationIdentificationG2.Length >= TacografoConstantes.LongitudMinimaApplicationIdentification
             && applicationIdentificationG2[1] == TacografoConstantes.VersionEstructuraAlta;
 
-        if (fciCompleto)
+        if (versionLegible)
         {
             declarada = applicationIdentificationG2[2] switch
             {
@@ -137,9 +137,9 @@ public sealed class SondeadorTarjeta
         // gives Version2, absent gives Version1.
         if (declarada == VersionEstructura.Desconocida)
         {
-            VersionEstructura dedusida = existeEfV2 ? VersionEstructura.Version2 : VersionEstructura.Version1;
-            _fileLogger.Warn($"cardStructureVersion no reconocido en la aplicación de generación 2. Se deduce {dedusida} por la presencia del EF Application_Identification_V2");
-            return dedusida;
+            VersionEstructura deducida = existeEfV2 ? VersionEstructura.Version2 : VersionEstructura.Version1;
+            _fileLogger.Warn($"cardStructureVersion no reconocido en la aplicación de generación 2. Se deduce {deducida} por la presencia del EF Application_Identification_V2");
+            return deducida;
         }
 
         // When the declaration and the file disagree, the file wins. A card that declares Version2
